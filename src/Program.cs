@@ -37,7 +37,7 @@ internal class Program
 
         Console.WriteLine("目标目录：" + dir + "\n");
 
-        if (!File.Exists(Path.Combine(dir!, "DNF.exe")))
+        if (!File.Exists(Path.Combine(dir, "DNF.exe")))
         {
             Console.WriteLine("✗ 这个目录里没有 DNF.exe。");
             Console.WriteLine("  请把本工具放到【游戏目录】(有 DNF.exe 的那个文件夹)里再运行。");
@@ -92,7 +92,7 @@ internal class Program
 
             // The entry has no leading slash or drive prefix, since it must start with an allowed
             // folder name, so Combine keeps it under dir.
-            string full = Path.Combine(dir!, rel.Replace('/', Path.DirectorySeparatorChar));
+            string full = Path.Combine(dir, rel.Replace('/', Path.DirectorySeparatorChar));
             // A file that is already gone counts as clean, not as a failure, so running the tool a
             // second time is harmless.
             if (!File.Exists(full))
@@ -113,7 +113,7 @@ internal class Program
             }
         }
 
-        FixDnfToml(dir!);
+        FixDnfToml(dir);
 
         Console.WriteLine();
         Console.WriteLine("-----------------------------------------");
